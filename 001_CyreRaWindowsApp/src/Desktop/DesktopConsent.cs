@@ -1,0 +1,30 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows;
+using Microsoft.Web.WebView2.Core;
+using CyreRa.Windows.App.Web;
+using CyreRa.Windows.Core.Runtime;
+using CyreRa.Windows.Infrastructure;
+using CyreRa.Windows.Infrastructure.Config;
+using CyreRa.Windows.Infrastructure.Desktop;
+using CyreRa.Windows.Infrastructure.I18n;
+using CyreRa.Windows.Infrastructure.LauncherClient;
+using CyreRa.Windows.Infrastructure.Service;
+using Forms = System.Windows.Forms;
+
+namespace CyreRa.Windows.App.Desktop;
+
+/// <summary>
+/// Static facade that binds consent checks and recording to ProbeStore.DesktopRoot, so both always
+/// read and write the same consent location.
+/// </summary>
+internal static class DesktopConsent
+{
+    public static bool HasCurrent => NativeConsentStore.HasCurrent(ProbeStore.DesktopRoot);
+
+    public static void Record(string language)
+    {
+        // Writes to the same root HasCurrent reads.
+        NativeConsentStore.Record(ProbeStore.DesktopRoot, language);
+    }
+}

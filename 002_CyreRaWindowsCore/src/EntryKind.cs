@@ -1,0 +1,3 @@
+namespace CyreRa.Windows.Core;
+
+public enum EntryKind { Application, Website, Clone }
