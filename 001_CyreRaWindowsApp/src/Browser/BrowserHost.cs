@@ -141,7 +141,7 @@ public sealed class BrowserHost : IWebsiteRuntime, IDeletionProgressSource, IDis
             RequireActive();
             RequireNotDeleting(window.Clone.Id);
             if (window.IsClosed || source.Closed) return;
-            child = window.AddTab(isPopup: true);
+            child = window.AddTab(popup: true);
             await InitializeAsync(child.View, window.Clone.Id);
             RequireActive();
             RequireNotDeleting(window.Clone.Id);

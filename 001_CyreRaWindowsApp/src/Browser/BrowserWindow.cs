@@ -90,7 +90,7 @@ internal sealed class BrowserWindow : Window
         return button;
     }
 
-    public BrowserTab AddTab(bool popup)
+    public BrowserTab AddTab(bool popup = false)
     {
         // Tabs cannot be added after the window has closed, because the controls they attach to
         // are being torn down.

@@ -2,14 +2,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
-using CyreRa.Windows.App.Web;
-using CyreRa.Windows.Core.Runtime;
 using CyreRa.Windows.Infrastructure;
-using CyreRa.Windows.Infrastructure.Config;
 using CyreRa.Windows.Infrastructure.Desktop;
-using CyreRa.Windows.Infrastructure.I18n;
-using CyreRa.Windows.Infrastructure.LauncherClient;
-using CyreRa.Windows.Infrastructure.Service;
 using Forms = System.Windows.Forms;
 
 namespace CyreRa.Windows.App.Desktop;

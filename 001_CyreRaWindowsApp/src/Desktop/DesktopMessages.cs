@@ -83,7 +83,7 @@ internal static class DesktopMessages
     /// creation.
     /// </summary>
     public static string Recovery(CloneProfile clone, bool zh) =>
-        clone.State == CloneState.DeletionPending
+        clone.State == CloneState.Deleting
             ? zh ? $"正在继续删除分身“{clone.Name}”…" : $"Resuming deletion of clone “{clone.Name}”…"
             : zh ? $"正在恢复创建分身“{clone.Name}”…" : $"Resuming creation of clone “{clone.Name}”…";
 

@@ -29,7 +29,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged, IDisposable {
     public string Page { get; private set; } = "library";
     public DesktopViewModel(IDesktopService service, Action? authorizePro = null) { this.service = service; this.authorizePro = authorizePro; Snapshot = service.Repository.Read(); if (service is IDeletionProgressSource progress) progress.DeletionProgress += OnDeletionProgress; }
     public event PropertyChangedEventHandler? PropertyChanged; public Func<string,Task<bool>>? RequestProAccess { get; set; } public DesktopSnapshot Snapshot { get; private set; } = null!; public bool Busy { get => busy; private set { busy = value; Changed(); } } public string Feedback { get => feedback; private set { feedback = value; Changed(); } } public string FeedbackDetails { get => feedbackDetails; private set { feedbackDetails = value; Changed(); } } public bool Chinese => !Snapshot.Settings.Language.StartsWith("en",StringComparison.OrdinalIgnoreCase); public string T(string zh,string en)=>Chinese?zh:en;
-    public string CloneDetails(Guid id)=>DesktopMessages.CloneDetails((Snapshot.Clones.FirstOrDefault(x => x.Id==id) ?? throw new ProbeException("clone_missing")) is { State:CloneState.Running, Id:Guid c } c2 && Statuses.TryGetValue(c2.Id,out var status)?status:(Snapshot.Clones.First(x=>x.Id==id)).State.ToString().ToLowerInvariant(), Snapshot.Clones.First(x=>x.Id==id).ErrorCode,Chinese);
+    public string CloneDetails(Guid id)=>DesktopMessages.CloneDetails((Snapshot.Clones.FirstOrDefault(x => x.Id==id) ?? throw new ProbeException("clone_missing")) is { State:CloneState.Ready, Id:Guid c } c2 && Statuses.TryGetValue(c2.Id,out var status)?status:(Snapshot.Clones.First(x=>x.Id==id)).State.ToString().ToLowerInvariant(), Snapshot.Clones.First(x=>x.Id==id).ErrorCode,Chinese);
     public IReadOnlyList<DiscoveredApplication> DiscoverApplications()=>service.DiscoverApplications();
     static CloneProfile PersistIcon(CloneProfile clone,CloneIconDesign? design){
         if(design is null) return clone;
@@ -40,7 +40,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged, IDisposable {
         var current=iconStore.Read(clone);
         // An unchanged design keeps the existing file instead of rendering and saving again.
         if(design==current) return clone;
-        var baseImage=IconArtwork.Base(design,clone.Kind==CloneKind.Official?"":clone.Source);
+        var baseImage=IconArtwork.Base(design,clone.Kind==CloneKind.Website?"":clone.Source);
         // The preview is rendered from the base image only, with a "none" badge, at 512 px.
         var preview=IconArtwork.Png(IconArtwork.Render(baseImage,new CloneIconDesign("","none","","star","#F78A3B",1,1,1.5),512));
         var stored=iconStore.Save(clone.Id,design,IconArtwork.Ico(baseImage,design),preview);
@@ -77,14 +77,14 @@ public sealed class DesktopViewModel : INotifyPropertyChanged, IDisposable {
     /// Only runs when some clone was left Preparing or Deleting; the first such clone names the
     /// initial working message.
     /// </summary>
-    public Task RecoverAsync() { var recover=Snapshot.Clones.FirstOrDefault(c=>c.State is CloneState.Preparing or CloneState.Deleting)!=null; if(!recover)return Task.CompletedTask; return RunAsync(token=>service.RecoverAsync(token,clone=>Feedback=DesktopMessages.Recovery(clone,Chinese)),working:DesktopMessages.Recovery(Snapshot.Clones.First(c=>c.State is CloneState.Preparing or CloneState.Deleting),Chinese)); }
+    public Task RecoverAsync() { var recover=Snapshot.Clones.FirstOrDefault(c=>c.State is CloneState.Creating or CloneState.Deleting)!=null; if(!recover)return Task.CompletedTask; return RunAsync(token=>service.RecoverAsync(token,clone=>Feedback=DesktopMessages.Recovery(clone,Chinese)),working:DesktopMessages.Recovery(Snapshot.Clones.First(c=>c.State is CloneState.Creating or CloneState.Deleting),Chinese)); }
     public Task SaveSettings(DesktopSettings settings)=>Write(()=>service.Repository.SaveSettings(settings));
     /// <summary>
     /// Changing the source of a non-official clone stops it first so it does not keep running with
     /// the old source.
     /// </summary>
-    public Task EditClone(CloneProfile clone,CloneIconDesign? design=null)=>RunAsync(async token=>{if(clone.Kind!=CloneKind.Official)authorizePro?.Invoke();var original=Snapshot.Clones.Single(x=>x.Id==clone.Id);if(clone.Kind!=CloneKind.Official&&original.Source!=clone.Source)await service.StopCloneAsync(clone.Id,token);var prepared=PersistIcon(clone,design);try{service.Repository.SaveClone(prepared);}catch{RemoveUncommittedIcon(clone,prepared);throw;}});
-    public Task CreateClone(CloneProfile clone,CloneIconDesign? design=null)=>RunAsync(async token=>{Page="library";if(clone.Kind!=CloneKind.Official)DesktopConsent.Record(Snapshot.Settings.Language);var prepared=PersistIcon(clone,design);try{await service.CreateCloneAsync(prepared,token);}catch{RemoveUncommittedIcon(clone,prepared);throw;}Page="library";});
+    public Task EditClone(CloneProfile clone,CloneIconDesign? design=null)=>RunAsync(async token=>{if(clone.Kind!=CloneKind.Website)authorizePro?.Invoke();var original=Snapshot.Clones.Single(x=>x.Id==clone.Id);if(clone.Kind!=CloneKind.Website&&original.Source!=clone.Source)await service.StopCloneAsync(clone.Id,token);var prepared=PersistIcon(clone,design);try{service.Repository.SaveClone(prepared);}catch{RemoveUncommittedIcon(clone,prepared);throw;}});
+    public Task CreateClone(CloneProfile clone,CloneIconDesign? design=null)=>RunAsync(async token=>{Page="library";if(clone.Kind!=CloneKind.Website)DesktopConsent.Record(Snapshot.Settings.Language);var prepared=PersistIcon(clone,design);try{await service.CreateCloneAsync(prepared,token);}catch{RemoveUncommittedIcon(clone,prepared);throw;}Page="library";});
     public Task LaunchClone(Guid id)=>RunAsync(token=>service.LaunchCloneAsync(id,token));
     public async Task StopClone(Guid id){var name=Snapshot.Clones.First(c=>c.Id==id).Name;await RunAsync(token=>service.StopCloneAsync(id,token),working:T("正在停止分身“"+name+"”…","Stopping clone “"+name+"”…"));await RefreshStatuses();}
     public Task RepairAndLaunch(Guid id)=>RunAsync(async token=>{authorizePro?.Invoke();await service.StopCloneAsync(id,token);token.ThrowIfCancellationRequested();await service.LaunchCloneAsync(id,token);},working:T("正在停止并修复分身“"+Snapshot.Clones.First(c=>c.Id==id).Name+"”…","Stopping and repairing clone “"+Snapshot.Clones.First(c=>c.Id==id).Name+"”…"));

@@ -24,7 +24,7 @@ public sealed class DesktopService : IDesktopService, IDeletionProgressSource, I
         var settings = Repository.Read().Settings;
         return profile.Kind switch
         {
-            CloneKind.Desktop => string.IsNullOrWhiteSpace(settings.SandboxiePath) ? throw new ProbeException("sandboxie_missing") : new SandboxieRuntime(store, settings.SandboxiePath, settings.LicenseReviewed, progress),
+            CloneKind.Sandboxie => string.IsNullOrWhiteSpace(settings.SandboxiePath) ? throw new ProbeException("sandboxie_missing") : new SandboxieRuntime(store, settings.SandboxiePath, settings.LicenseReviewed, progress),
             CloneKind.Chrome => new ChromeRuntime(store),
             _ => throw new ProbeException("unsupported_source"),
         };
@@ -140,7 +140,7 @@ public sealed class DesktopService : IDesktopService, IDeletionProgressSource, I
         {
             // The revalidation contract requires both native kinds to be closed before any
             // copy, inspection, or promotion. KINDS REQUIRED: Sandboxie Desktop and Chrome.
-            if (clone.Kind == CloneKind.Desktop)
+            if (clone.Kind == CloneKind.Sandboxie)
                 await ((SandboxieRuntime)Runtime(clone)).RequireStoppedForRevalidationAsync(candidate, token);
             else
             {
@@ -268,7 +268,7 @@ public sealed class DesktopService : IDesktopService, IDeletionProgressSource, I
                         var manifest = store.Load(id);
                         if (manifest.State != "deleted")
                         {
-                            if (clone.Kind == CloneKind.Desktop)
+                            if (clone.Kind == CloneKind.Sandboxie)
                             {
                                 // Desktop clones are checked whatever the manifest state, while
                                 // Chrome is only queried once ready. A preparing or deleting
@@ -349,17 +349,17 @@ public sealed class DesktopService : IDesktopService, IDeletionProgressSource, I
     public Task LaunchEntryAsync(WorkspaceEntry entry, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        if (entry.Kind == EntryKind.CloneExecutable)
+        if (entry.Kind == EntryKind.Clone)
         {
             // Clone entries go through the normal launch path, including its authorization and
             // serialization.
             return entry.CloneId is { } id ? LaunchCloneAsync(id, token) : throw new ProbeException("clone_missing");
         }
-        var target = entry.Kind == EntryKind.WebsiteUrl
+        var target = entry.Kind == EntryKind.Website
             ? ProbeArguments.WebUri(entry.Target).AbsoluteUri : entry.Target;
         // Application entries must be fully qualified, must exist, and must end in .exe or .lnk.
         // Website entries are normalized to their absolute URI first.
-        if (entry.Kind == EntryKind.ApplicationExecutable
+        if (entry.Kind == EntryKind.Application
             && (!Path.IsPathFullyQualified(target) || !File.Exists(target)
                 || !new[] { ".exe", ".lnk" }.Contains(Path.GetExtension(target), StringComparer.OrdinalIgnoreCase)))
             throw new ProbeException("source_missing");
@@ -371,12 +371,12 @@ public sealed class DesktopService : IDesktopService, IDeletionProgressSource, I
 
     public Task<string> EntryStatusAsync(WorkspaceEntry entry, CancellationToken token)
     {
-        if (entry.Kind == EntryKind.CloneExecutable)
+        if (entry.Kind == EntryKind.Clone)
         {
             return entry.CloneId is { } id
                 ? CloneStatusAsync(id, token) : throw new ProbeException("clone_missing");
         }
-        if (entry.Kind == EntryKind.WebsiteUrl) return Task.FromResult("external_browser");
+        if (entry.Kind == EntryKind.Website) return Task.FromResult("external_browser");
         return Task.Run(() =>
         {
             token.ThrowIfCancellationRequested();

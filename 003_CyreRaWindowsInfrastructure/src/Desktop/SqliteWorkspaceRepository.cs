@@ -359,7 +359,7 @@ public sealed class SqliteWorkspaceRepository : IWorkspaceRepository, IDisposabl
         ValidateId(value.Id); ValidateId(value.WorkspaceId); ValidateName(value.Name);
         // Notes may be empty but not null, with at most 10000 characters and no NUL.
         if (!Enum.IsDefined(value.Kind) || value.Note is null || value.Note.Length > 10000 || value.Note.Contains('\0')) throw Invalid("invalid_entry");
-        if (value.Kind == EntryKind.CloneWebsite)
+        if (value.Kind == EntryKind.Clone)
         {
             if (value.CloneId is not { } clone) throw Invalid("invalid_clone_reference");
             ValidateId(clone);

@@ -15,9 +15,9 @@ public sealed class DependencyInstaller(Action<string> report, Func<bool> webVie
         token.ThrowIfCancellationRequested();
         // Installed WebView2 that the host cannot use is reported as NeedsReview, not Installed.
         var state = component == SetupComponent.WebView2
-            ? InstalledComponents.HasWebView2() ? webViewUsable() ? ComponentState.Installed : ComponentState.NeedsReview : ComponentState.Missing
+            ? InstalledComponents.HasWebView2() ? webViewUsable() ? ComponentState.Ready : ComponentState.Broken : ComponentState.Missing
             : InstalledComponents.Sandboxie().State;
-        report(component + (state == ComponentState.Installed ? "：已就绪，跳过安装 / Ready, skipped" : "：正在检查 / Checking"));
+        report(component + (state == ComponentState.Ready ? "：已就绪，跳过安装 / Ready, skipped" : "：正在检查 / Checking"));
         return Task.FromResult(state);
     }
 
@@ -65,8 +65,8 @@ public sealed class DependencyInstaller(Action<string> report, Func<bool> webVie
                 // Rechecks right before launching, since the component may have been installed
                 // during the download.
                 var inspected = await InspectAsync(component, token);
-                if (inspected == ComponentState.Installed) return 0;
-                if (inspected == ComponentState.NeedsReview) throw new ProbeException("component_existing_installation_unavailable");
+                if (inspected == ComponentState.Ready) return 0;
+                if (inspected == ComponentState.Broken) throw new ProbeException("component_existing_installation_unavailable");
                 report(component + "：正在安装，请完成系统权限确认。请勿关闭安装程序。 / Installing; approve the Windows prompt and wait…");
                 // WebView2 runs directly with silent flags; Sandboxie goes through the shell so
                 // "runas" can request elevation.
@@ -86,7 +86,7 @@ public sealed class DependencyInstaller(Action<string> report, Func<bool> webVie
                 // Polls up to 15 times, 2 seconds apart (about 30 seconds), then returns 0 even if
                 // the component is still not seen.
                 for (int attempt = 0; attempt < 15; attempt++) {
-                    if (await InspectAsync(component, token) == ComponentState.Installed) return 0;
+                    if (await InspectAsync(component, token) == ComponentState.Ready) return 0;
                     await Task.Delay(2000, token);
                 }
                 return 0;
