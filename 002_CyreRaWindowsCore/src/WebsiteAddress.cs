@@ -20,7 +20,9 @@ public static class WebsiteAddress {
         if (uri.HostNameType == UriHostNameType.Dns && uri.Host != "localhost") {
             // IdnHost gives the punycode form, so non-ASCII names are checked as ASCII labels; a
             // trailing root dot is ignored.
-            var labels = uri.IdnHost.TrimEnd('.').Split('.');
+            // IdnHost throws where a label's punycode form is too long; that label is refused too.
+            string[] labels;
+            try { labels = uri.IdnHost.TrimEnd('.').Split('.'); } catch (UriFormatException) { return false; }
             // Each label is 1 to 63 letters, digits or hyphens, and neither starts nor ends with a
             // hyphen.
             if (labels.Length < 2 || labels.Any(x => x is { Length: > 63 or 0 } ||

@@ -26,6 +26,7 @@ public class WebsiteAddressTests {
     [InlineData("-bad.example.com")]
     [InlineData("bad-.example.com")]
     [InlineData("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa.com")]
+    [InlineData("üüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüüü.de")]
     public void Refuses(string input) {
         Assert.False(WebsiteAddress.TryNormalize(input, out var normalized));
         Assert.Equal("", normalized);
