@@ -1,5 +1,7 @@
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security;
+using Microsoft.Win32;
 using CyreRa.Windows.Core;
 
 namespace CyreRa.Windows.Infrastructure.Desktop;
@@ -59,6 +61,36 @@ internal static class WindowsApplications
     private static void Release(object? value)
     {
         if (value is not null && Marshal.IsComObject(value)) Marshal.FinalReleaseComObject(value);
+    }
+
+    /// <summary>
+    /// The common applications named by the uninstall registrations of this user and the machine,
+    /// in both registry views; each names its install folder and its icon's executable.
+    /// </summary>
+    public static IReadOnlyList<DiscoveredApplication> Discover()
+    {
+        var found = new Found { Paths = new(StringComparer.OrdinalIgnoreCase) };
+        foreach (var hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
+            foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+            {
+                using var root = RegistryKey.OpenBaseKey(hive, view);
+                using var uninstall = root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall");
+                if (uninstall is null) continue;
+                foreach (var name in uninstall.GetSubKeyNames())
+                {
+                    // One unreadable registration does not hide the others.
+                    try
+                    {
+                        using var entry = uninstall.OpenSubKey(name);
+                        if (entry?.GetValue("DisplayName") is not string display || ApplicationInstallationPaths.FromDisplayName(display.Trim()) is not { } app) continue;
+                        if (entry.GetValue("InstallLocation") is string location) FromIdentity(app, location, ref found);
+                        if (entry.GetValue("DisplayIcon") is string icon && ApplicationInstallationPaths.IconExecutable(icon) is { Length: > 0 } executable)
+                            FromIdentity(app, executable, ref found);
+                    }
+                    catch (Exception exception) when (exception is SecurityException or UnauthorizedAccessException or IOException) { }
+                }
+            }
+        return found.Paths.Values.ToArray();
     }
 
     private static void Add(string name, string path, ref Found found)
