@@ -18,8 +18,6 @@ public static class InstalledComponents
 {
     public static bool HasWebView2() => WebView2Registration() is not null;
 
-    public static string WebView2Version() => WebView2Registration() ?? throw new ProbeException("webview2_missing");
-
     /// <summary>
     /// Ready needs the files SandboxieRuntime loads and both the service and its driver running;
     /// a registered installation short of that is Broken rather than Missing, so setup never
@@ -32,19 +30,18 @@ public static class InstalledComponents
         if (service?.GetValue("ImagePath") is not string image) return new(ComponentState.Missing, "");
         var executable = ApplicationInstallationPaths.IconExecutable(image);
         var folder = Path.IsPathFullyQualified(executable) ? Path.GetDirectoryName(Path.GetFullPath(executable)) ?? "" : "";
-        var files = folder.Length > 0 && new[] { "SbieIni.exe", "Start.exe", "SbieDll.dll" }.All(name => File.Exists(Path.Combine(folder, name)));
-        return new(files && Running("SbieSvc") && Running("SbieDrv") ? ComponentState.Ready : ComponentState.Broken, folder);
+        return new(HasFiles(folder) && ServicesRunning() ? ComponentState.Ready : ComponentState.Broken, folder);
     }
 
-    public static string SandboxieVersion()
+    /// <summary>
+    /// The version shown for the configured folder: its files must be there (sandboxie_missing)
+    /// and the service and driver running (component_service_unavailable).
+    /// </summary>
+    public static string SandboxieVersion(string folder)
     {
-        var sandboxie = Sandboxie();
-        return sandboxie.State switch
-        {
-            ComponentState.Ready => FileVersionInfo.GetVersionInfo(Path.Combine(sandboxie.Folder, "Start.exe")).FileVersion ?? "",
-            ComponentState.Broken => throw new ProbeException("component_service_unavailable"),
-            _ => throw new ProbeException("sandboxie_missing"),
-        };
+        if (!HasFiles(folder)) throw new ProbeException("sandboxie_missing");
+        if (!ServicesRunning()) throw new ProbeException("component_service_unavailable");
+        return FileVersionInfo.GetVersionInfo(Path.Combine(folder, "Start.exe")).FileVersion ?? "";
     }
 
     /// <summary>
@@ -75,6 +72,11 @@ public static class InstalledComponents
         }
         return null;
     }
+
+    private static bool HasFiles(string folder) => Path.IsPathFullyQualified(folder)
+        && new[] { "SbieIni.exe", "Start.exe", "SbieDll.dll" }.All(name => File.Exists(Path.Combine(folder, name)));
+
+    private static bool ServicesRunning() => Running("SbieSvc") && Running("SbieDrv");
 
     private static bool Running(string name)
     {
