@@ -1,7 +1,7 @@
 // Stand-in for the CyreRa licence service, which cannot be had here. It is NOT the real service
 // and unlocks nothing: every request is refused with {"error":"license_unavailable"}, which the
 // client reports as an invalid or unavailable activation code, so Pro stays locked.
-// Run: dotnet run stubs/LicenseService/LicenseService.cs [port]   (port 8765 when not given)
+// Run from the repo root: dotnet run --file stubs/LicenseService/LicenseService.cs -- [port]   (8765 when not given)
 // Then start CyreRa with CYRERA_LICENSE_SERVICE=http://127.0.0.1:<port>/
 using System.Net;
 using System.Text;
