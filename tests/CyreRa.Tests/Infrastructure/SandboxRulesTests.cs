@@ -67,6 +67,20 @@ public class SandboxRulesTests {
     public void DiagnosticNamePassesOnlyShortPlainNames(string name, string expected) =>
         Assert.Equal(expected, SandboxTemplatePolicy.DiagnosticName(name));
 
+    [Fact]
+    public void GlobalRulesThatWeakenABoxAreFlaggedUnlessAnAcceptedTemplateSetsThem() {
+        var accepted = EmbeddedDefaults().Where(x => x.Key is "OpenWinInetCache" or "WindowsExplorer").ToDictionary(x => x.Key, x => x.Value);
+        var global = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase) {
+            ["OpenClsid"] = accepted["OpenWinInetCache"]["OpenClsid"], ["OpenIpcPath"] = [.. accepted["OpenWinInetCache"]["OpenIpcPath"], @"\RPC Control\epmapper"],
+            ["KeyRootPath"] = [@"\REGISTRY\USER\Sandbox_%USER%_%SANDBOX%"], ["normalfilepath"] = ["C:\\"], ["BreakoutProcess"] = ["cmd.exe"],
+            ["RecoverFolder"] = ["%Desktop%"], ["FileRootPath"] = ["C:\\Sandbox"], ["Template"] = ["WindowsRasMan"], ["BoxNameTitle"] = ["n"],
+        };
+        var conflicts = SandboxGlobalPolicy.FindConflicts(global, accepted);
+        Assert.Equal(["BreakoutProcess", "KeyRootPath", "normalfilepath", "OpenIpcPath", "RecoverFolder"], conflicts);
+        Assert.Equal("global_rules_need_review.BreakoutProcess.KeyRootPath.normalfilepath.OpenIpcPath.RecoverFolder", SandboxGlobalPolicy.FailureCode(conflicts));
+        Assert.Empty(SandboxGlobalPolicy.FindConflicts(new Dictionary<string, string[]> { ["OpenClsid"] = global["OpenClsid"] }, accepted));
+    }
+
     [Theory]
     [InlineData("Discord.exe", true, "CyreRa", @"HKEY_CURRENT_USER\Software", null)]
     [InlineData("Discord.exe", false, "CyreRaDuoProbe", @"HKEY_CURRENT_USER\Software\Tencent", null)]
