@@ -33,13 +33,20 @@ public sealed class ProbeStore
     {
         var path = ManifestPath(manifest.Id);
         RequirePlainAncestors(path);
-        // Written to a unique .tmp name, flushed and moved over the old file, so a reader sees the
-        // previous or the new manifest but never a partial one.
+        WriteAtomically(path, JsonSerializer.SerializeToUtf8Bytes(manifest));
+    }
+
+    /// <summary>
+    /// Written to a unique .tmp name, flushed and moved over the old file, so a reader sees the
+    /// previous or the new content but never a partial one.
+    /// </summary>
+    internal static void WriteAtomically(string path, byte[] content)
+    {
         var temporary = $"{path}.{Guid.NewGuid():N}.tmp";
         try
         {
             using (var file = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            { file.Write(JsonSerializer.SerializeToUtf8Bytes(manifest)); file.Flush(true); }
+            { file.Write(content); file.Flush(true); }
             File.Move(temporary, path, overwrite: true);
         }
         finally { File.Delete(temporary); }

@@ -27,14 +27,6 @@ public static class NativeConsentStore
         var path = PathIn(root);
         ProbeStore.RequirePlainAncestors(path);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        // Written to a unique .tmp name, flushed and moved, so a reader never sees a partial record.
-        var temporary = $"{path}.{Guid.NewGuid():N}.tmp";
-        try
-        {
-            using (var file = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            { file.Write(JsonSerializer.SerializeToUtf8Bytes(new Consent(Version, language, DateTimeOffset.UtcNow))); file.Flush(true); }
-            File.Move(temporary, path, overwrite: true);
-        }
-        finally { File.Delete(temporary); }
+        ProbeStore.WriteAtomically(path, JsonSerializer.SerializeToUtf8Bytes(new Consent(Version, language, DateTimeOffset.UtcNow)));
     }
 }

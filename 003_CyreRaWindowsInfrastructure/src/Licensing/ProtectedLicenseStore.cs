@@ -25,20 +25,14 @@ internal sealed class ProtectedLicenseStore(string path) : ILicenseStore
 
     public void Write(LicenseRecord record)
     {
-        var temporary = $"{path}.{Guid.NewGuid():N}.tmp";
         try
         {
             ProbeStore.RequirePlainAncestors(path);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            // Written to a unique .tmp name, flushed and moved, so a reader never sees a partial
-            // record.
-            using (var file = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            { file.Write(Crypt(JsonSerializer.SerializeToUtf8Bytes(record), true)); file.Flush(true); }
-            File.Move(temporary, path, overwrite: true);
+            ProbeStore.WriteAtomically(path, Crypt(JsonSerializer.SerializeToUtf8Bytes(record), true));
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or ProbeException or ExternalException or DllNotFoundException or EntryPointNotFoundException)
         { throw new LicenseException("license_storage_unavailable"); }
-        finally { try { File.Delete(temporary); } catch (Exception error) when (error is IOException or UnauthorizedAccessException) { } }
     }
 
     private static byte[] Crypt(byte[] data, bool protect)
