@@ -30,9 +30,10 @@ public sealed class SandboxDeletion(ProbeStore store, ISandboxDeletionEngine eng
         if (manifest.Engine != "sandboxie" || manifest.State is not ("ready" or "deleting"))
             throw new ProbeException("unexpected_deletion_state");
         var enabled = await engine.ValidateAsync(manifest, token);
+        // Checked before the mark, so a running clone stays ready and can still be stopped.
+        await RequireStopped(id, token);
         // Saved before anything is removed, so the clone is never launched again as ready.
         if (manifest.State == "ready") store.Save(manifest = manifest with { State = "deleting" });
-        await RequireStopped(id, token);
         progress?.Invoke("prepare_native");
         var data = store.DataRoot(id);
         var before = Prepared(id);

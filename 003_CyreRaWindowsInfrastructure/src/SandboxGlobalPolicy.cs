@@ -20,7 +20,7 @@ public static class SandboxGlobalPolicy
 
     /// <summary>
     /// Read as "global_rules_need_review.Key1.Key2" by the desktop messages, which name a category
-    /// for each key; no keys gives the bare code.
+    /// for each key.
     /// </summary>
     public static string FailureCode(IReadOnlyList<string> conflicts) =>
         "global_rules_need_review" + string.Concat(conflicts.Select(key => "." + key));

@@ -65,13 +65,14 @@ internal static class WindowsApplications
 
     /// <summary>
     /// The common applications named by the uninstall registrations of this user and the machine,
-    /// in both registry views; each names its install folder and its icon's executable.
+    /// the machine's in both registry views (this user's key is not redirected); each names its
+    /// install folder and its icon's executable.
     /// </summary>
     public static IReadOnlyList<DiscoveredApplication> Discover()
     {
         var found = new Found { Paths = new(StringComparer.OrdinalIgnoreCase) };
         foreach (var hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
-            foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+            foreach (var view in hive == RegistryHive.CurrentUser ? [RegistryView.Registry64] : new[] { RegistryView.Registry64, RegistryView.Registry32 })
             {
                 using var root = RegistryKey.OpenBaseKey(hive, view);
                 using var uninstall = root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall");

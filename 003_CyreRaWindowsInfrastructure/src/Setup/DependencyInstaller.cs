@@ -13,7 +13,7 @@ public sealed class DependencyInstaller(Action<string> report, Func<bool> webVie
 
     public Task<ComponentState> InspectAsync(SetupComponent component, CancellationToken token) {
         token.ThrowIfCancellationRequested();
-        // Installed WebView2 that the host cannot use is reported as NeedsReview, not Installed.
+        // Installed WebView2 that the host cannot use is reported as Broken, not Ready.
         var state = component == SetupComponent.WebView2
             ? InstalledComponents.HasWebView2() ? webViewUsable() ? ComponentState.Ready : ComponentState.Broken : ComponentState.Missing
             : InstalledComponents.Sandboxie().State;

@@ -61,7 +61,7 @@ public sealed class DeletionTests : IDisposable {
     }
 
     [Theory]
-    [InlineData("running", "close_clone_before_delete", "deleting")]
+    [InlineData("running", "close_clone_before_delete", "ready")]
     [InlineData("preparing", "unexpected_deletion_state", "preparing")]
     [InlineData("foreign_folder", "unexpected_deletion_directory", "deleting")]
     [InlineData("prepare_kept_data", "sandbox_prepare_incomplete", "deleting")]
