@@ -2,8 +2,6 @@ using CyreRa.Windows.Core;
 namespace CyreRa.Tests.Core;
 
 public class ProbeArgumentsTests {
-    static string Code(Action action) => Assert.Throws<ProbeException>(action).Code;
-
     [Fact]
     public void EachActionTakesItsOwnOptionsAndTheBareFlagIsTrue() {
         var create = ProbeArguments.Parse(["create", "--engine", "e", "--license-reviewed", "--source", "s"]);

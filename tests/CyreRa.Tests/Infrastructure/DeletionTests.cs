@@ -10,9 +10,6 @@ public sealed class DeletionTests : IDisposable {
     public DeletionTests() => store = new ProbeStore(temp.Combine("store"));
     public void Dispose() => temp.Dispose();
 
-    static string Code(Action action) => Assert.Throws<ProbeException>(action).Code;
-    static async Task<string> CodeAsync(Func<Task> action) => (await Assert.ThrowsAsync<ProbeException>(action)).Code;
-
     ProbeManifest Create(string state) {
         var manifest = new ProbeManifest(1, id, "sandboxie", temp.Combine("app", "Discord.exe"), state);
         store.Create(manifest);

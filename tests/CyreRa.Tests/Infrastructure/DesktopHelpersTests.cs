@@ -8,12 +8,6 @@ public sealed class DesktopHelpersTests : IDisposable {
 
     static readonly byte[] Icon = [0, 0, 1, 0, 1, 0], Png = [137, 80, 78, 71, 13, 10, 26, 10];
 
-    string Touch(params string[] parts) {
-        var path = temp.Combine(parts);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllBytes(path, [1]);
-        return path;
-    }
-
     [Fact]
     public void SavedIconDesignReadsBack() {
         var store = new CloneIconDesignStore(temp.Path);
@@ -30,7 +24,7 @@ public sealed class DesktopHelpersTests : IDisposable {
         var id = Guid.NewGuid();
         Assert.Equal("invalid_icon_design", Assert.Throws<ProbeException>(() => store.Save(id, new(), [1, 2, 3, 4, 5, 6], Png)).Code);
         Assert.False(Directory.Exists(temp.Combine("Icons")));
-        var foreign = Touch("elsewhere", "design-" + Guid.NewGuid().ToString("N") + ".ico");
+        var foreign = temp.Touch("elsewhere", "design-" + Guid.NewGuid().ToString("N") + ".ico");
         var clone = new CloneProfile(id, "Site", CloneKind.Website, "https://example.com/", IconPath: foreign);
         Assert.Equal(new CloneIconDesign(foreign), store.Read(clone));
     }
@@ -41,22 +35,19 @@ public sealed class DesktopHelpersTests : IDisposable {
     [InlineData(" ..", "CyreRa.lnk")]
     [InlineData("", "CyreRa.lnk")]
     [InlineData("taken", "taken (2).lnk")]
+    [InlineData("xxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxx", "xxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxx.lnk")] // 70 characters, cut at 60
     public void ShortcutNameIsMadeSafeAndFree(string name, string expected) {
         File.WriteAllBytes(temp.Combine("taken.lnk"), []);
         Assert.Equal(temp.Combine(expected), WindowsApplications.ShortcutPath(temp.Path, name));
     }
 
     [Fact]
-    public void ShortcutNameIsCutAt60Characters() =>
-        Assert.Equal(temp.Combine(new string('x', 60) + ".lnk"), WindowsApplications.ShortcutPath(temp.Path, new string('x', 70)));
-
-    [Fact]
     public void FindListsBinThenVersionFoldersNewestFirst() {
         var discord = CommonApplications.All.Single(a => a.Id == "discord");
-        var expected = new[] { Touch("D", "Bin", "Discord.exe"), Touch("D", "app-1.10.0", "Discord.exe"), Touch("D", "app-1.2.3", "Discord.exe"), Touch("D", "versions", "2.0", "Discord.exe") };
-        Touch("D", "app-beta", "Discord.exe");
+        var expected = new[] { temp.Touch("D", "Bin", "Discord.exe"), temp.Touch("D", "app-1.10.0", "Discord.exe"), temp.Touch("D", "app-1.2.3", "Discord.exe"), temp.Touch("D", "versions", "2.0", "Discord.exe") };
+        temp.Touch("D", "app-beta", "Discord.exe");
         Assert.Equal(expected, ApplicationInstallationPaths.Find(discord, "\"" + temp.Combine("D") + "\""));
-        Touch("W", "app-1.0.0", "WeChat.exe");
+        temp.Touch("W", "app-1.0.0", "WeChat.exe");
         Assert.Empty(ApplicationInstallationPaths.Find(CommonApplications.All.Single(a => a.Id == "wechat"), temp.Combine("W")));
     }
 
@@ -80,8 +71,8 @@ public sealed class DesktopHelpersTests : IDisposable {
 
     [Fact]
     public void MergeAddsNativeCloneSourcesAndDropsMissingPaths() {
-        var found = Touch("a", "Tool.exe");
-        var wechat = Touch("b", "WeChat.exe");
+        var found = temp.Touch("a", "Tool.exe");
+        var wechat = temp.Touch("b", "WeChat.exe");
         var merged = ApplicationInstallationPaths.Merge(
             [new("Tool", found), new("Gone", temp.Combine("gone.exe"))],
             [new(Guid.NewGuid(), "W", CloneKind.Sandboxie, wechat), new(Guid.NewGuid(), "W2", CloneKind.Sandboxie, found),

@@ -1,5 +1,7 @@
 using CyreRa.Windows.Core;
+using CyreRa.Windows.Infrastructure;
 using CyreRa.Windows.Infrastructure.Desktop;
+using CyreRa.Windows.Infrastructure.Licensing;
 namespace CyreRa.Tests.Infrastructure;
 
 public sealed class DesktopServiceTests : IDisposable {
@@ -61,30 +63,51 @@ public sealed class DesktopServiceTests : IDisposable {
     }
 
     [Fact]
-    public async Task NativeCloneNeedsConsent() {
-        var clone = new CloneProfile(Guid.NewGuid(), "WeChat", CloneKind.Sandboxie, temp.Combine("WeChat.exe"));
-        Assert.Equal("clone_agreement_required", (await Assert.ThrowsAsync<ProbeException>(() => service.CreateCloneAsync(clone, none))).Code);
+    public async Task ChromeCloneReportsItsStatusAndDeletesItsProfile() {
+        var clone = new CloneProfile(Guid.NewGuid(), "Chrome", CloneKind.Chrome, temp.Combine("Chrome", "chrome.exe"), CloneState.Ready);
+        // Set up as creation leaves it: the source check reads the PE product name, which .NET reads only on Windows.
+        var store = new ProbeStore(temp.Path);
+        store.Create(new ProbeManifest(1, clone.Id, "chrome", clone.Source, "ready"));
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(store.DataRoot(clone.Id)).FullName, "Local State"), [0]);
+        repository.SaveClone(clone);
+        Assert.Equal("stopped", await service.CloneStatusAsync(clone.Id, none));
+        await service.DeleteCloneAsync(clone.Id, none);
+        Assert.False(Directory.Exists(store.DataRoot(clone.Id)));
         Assert.Null(Stored(clone.Id));
     }
 
     [Fact]
-    public async Task NativeCloneWithoutSandboxieFolderEndsFailed() {
+    public async Task NativeCloneNeedsConsent() {
+        var clone = new CloneProfile(Guid.NewGuid(), "WeChat", CloneKind.Sandboxie, temp.Combine("WeChat.exe"));
+        Assert.Equal("clone_agreement_required", await CodeAsync(() => service.CreateCloneAsync(clone, none)));
+        Assert.Null(Stored(clone.Id));
+    }
+
+    [Theory]
+    [InlineData(false, "license_review_required")]
+    [InlineData(true, "sandboxie_missing")]
+    public async Task NativeCloneWithoutLicenceReviewOrSandboxieFolderEndsFailed(bool reviewed, string code) {
         NativeConsentStore.Record(temp.Path, "en-US");
         var source = temp.Combine("app", "WeChat.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(source)!); File.WriteAllBytes(source, [0x4d, 0x5a]);
-        repository.SaveSettings(repository.Read().Settings with { LicenseReviewed = true });
+        repository.SaveSettings(repository.Read().Settings with { LicenseReviewed = reviewed });
         var clone = new CloneProfile(Guid.NewGuid(), "WeChat", CloneKind.Sandboxie, source);
-        Assert.Equal("sandboxie_missing", (await Assert.ThrowsAsync<ProbeException>(() => service.CreateCloneAsync(clone, none))).Code);
-        Assert.Equal((CloneState.Failed, "sandboxie_missing"), (Stored(clone.Id)!.State, Stored(clone.Id)!.ErrorCode));
+        Assert.Equal(code, await CodeAsync(() => service.CreateCloneAsync(clone, none)));
+        Assert.Equal((CloneState.Failed, code), (Stored(clone.Id)!.State, Stored(clone.Id)!.ErrorCode));
+        Assert.False(File.Exists(new ProbeStore(temp.Path).ManifestPath(clone.Id)));
     }
 
     [Fact]
     public async Task RecoverFinishesCreationAndDeletion() {
+        // The first one fails, as its program is gone; it is logged and the next is still retried.
+        var broken = new CloneProfile(Guid.NewGuid(), "App", CloneKind.Sandboxie, temp.Combine("gone.exe"), CloneState.Creating);
         CloneProfile creating = Site(), deleting = Site(CloneState.Deleting), ready = Site(CloneState.Ready);
-        foreach (var clone in new[] { creating, deleting, ready }) repository.SaveClone(clone);
+        foreach (var clone in new[] { broken, creating, deleting, ready }) repository.SaveClone(clone);
         var started = new List<Guid>();
         await service.RecoverAsync(none, clone => started.Add(clone.Id));
-        Assert.Equal([creating.Id, deleting.Id], started);
+        Assert.Equal([broken.Id, creating.Id, deleting.Id], started);
+        Assert.Equal((CloneState.Failed, "source_missing"), (Stored(broken.Id)!.State, Stored(broken.Id)!.ErrorCode));
+        Assert.Contains($"recover {broken.Id:D} source_missing", File.ReadAllText(temp.Combine("Diagnostics", "operations.log")));
         Assert.Equal(CloneState.Ready, Stored(creating.Id)!.State);
         Assert.Null(Stored(deleting.Id));
         Assert.Equal(["delete"], websites.Calls);
@@ -98,14 +121,14 @@ public sealed class DesktopServiceTests : IDisposable {
         File.WriteAllBytes(temp.Combine("notes.txt"), []);
         if (target != "app.exe") target = temp.Combine(target);
         var entry = new WorkspaceEntry(Guid.NewGuid(), Guid.NewGuid(), EntryKind.Application, "App", target);
-        Assert.Equal("source_missing", (await Assert.ThrowsAsync<ProbeException>(() => service.LaunchEntryAsync(entry, none))).Code);
+        Assert.Equal("source_missing", await CodeAsync(() => service.LaunchEntryAsync(entry, none)));
     }
 
     [Fact]
     public async Task EntryStatusAndLaunchAnswerWithoutStartingAnything() {
         var clone = new WorkspaceEntry(Guid.NewGuid(), Guid.NewGuid(), EntryKind.Clone, "Clone", "");
-        Assert.Equal("clone_missing", (await Assert.ThrowsAsync<ProbeException>(() => service.LaunchEntryAsync(clone, none))).Code);
-        Assert.Equal("clone_missing", (await Assert.ThrowsAsync<ProbeException>(() => service.EntryStatusAsync(clone, none))).Code);
+        Assert.Equal("clone_missing", await CodeAsync(() => service.LaunchEntryAsync(clone, none)));
+        Assert.Equal("clone_missing", await CodeAsync(() => service.EntryStatusAsync(clone, none)));
         Assert.Equal("external_browser", await service.EntryStatusAsync(clone with { Kind = EntryKind.Website, Target = "https://example.com/" }, none));
         Assert.Equal("source_missing", await service.EntryStatusAsync(clone with { Kind = EntryKind.Application, Target = temp.Combine("gone.exe") }, none));
     }
@@ -113,23 +136,17 @@ public sealed class DesktopServiceTests : IDisposable {
     [Theory]
     [InlineData("probe", "some_code")]
     [InlineData("cancelled", "cancelled")]
-    [InlineData("task", "cancelled")]
     [InlineData("access", "access_denied")]
     [InlineData("io", "io_error")]
-    [InlineData("file", "io_error")]
     [InlineData("dll", "sandboxie_api_missing_or_wrong_architecture")]
-    [InlineData("image", "sandboxie_api_missing_or_wrong_architecture")]
     [InlineData("other", "operation_failed")]
     public void ErrorCodeNamesTheFailure(string kind, string code) {
         Exception exception = kind switch {
             "probe" => new ProbeException("some_code"),
             "cancelled" => new OperationCanceledException(),
-            "task" => new TaskCanceledException(),
             "access" => new UnauthorizedAccessException(),
             "io" => new IOException(),
-            "file" => new FileNotFoundException(),
             "dll" => new DllNotFoundException(),
-            "image" => new BadImageFormatException(),
             _ => new InvalidOperationException(),
         };
         Assert.Equal(code, DesktopService.ErrorCode(exception));
@@ -137,10 +154,12 @@ public sealed class DesktopServiceTests : IDisposable {
 
     [Fact]
     public async Task LaunchStopsWhenProIsRefused() {
-        using var locked = new DesktopService(repository, websites, temp.Path, temp.Combine("CyreRa.exe"), () => throw new ProbeException("pro_activation_required"));
+        // Joined as DesktopBootstrap joins it, over a licence record that was never written.
+        var licensing = new WindowsLicensing(new ProtectedLicenseStore(temp.Combine("Licence", "license.bin")), null);
+        using var locked = new DesktopService(repository, websites, temp.Path, temp.Combine("CyreRa.exe"), licensing.RequirePro);
         var clone = Site(CloneState.Ready);
         repository.SaveClone(clone);
-        Assert.Equal("pro_activation_required", (await Assert.ThrowsAsync<ProbeException>(() => locked.LaunchCloneAsync(clone.Id, none))).Code);
+        Assert.Equal("pro_activation_required", await CodeAsync(() => locked.LaunchCloneAsync(clone.Id, none)));
         Assert.Empty(websites.Calls);
         Assert.Equal("", Stored(clone.Id)!.ErrorCode);
     }

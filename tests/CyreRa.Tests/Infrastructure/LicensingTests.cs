@@ -18,9 +18,6 @@ public sealed class LicensingTests : IDisposable {
         Assert.Equal("shortcut_pro_required", Assert.Throws<ProbeException>(licensing.RequireActivatedPro).Code);
     }
 
-    [Fact]
-    public void ProIsLockedWithoutARecord() => RequireLocked(Licensing(null));
-
     [Theory]
     [InlineData(403, """{"error":"license_unavailable"}""", "license_unavailable")]
     [InlineData(403, """{"error":"license_granted_anyway"}""", "license_invalid_response")]

@@ -19,19 +19,16 @@ public sealed class ProbeStoreTests : IDisposable {
         Assert.Equal("ready", store.Load(manifest.Id).State);
     }
 
-    [Fact]
-    public void MissingManifestIsReported() =>
-        Assert.Equal("manifest_missing", Assert.Throws<ProbeException>(() => new ProbeStore(temp.Path).Load(Guid.NewGuid())).Code);
-
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void UnreadableOrForeignManifestIsInvalid(bool foreign) {
+    [InlineData("missing", "manifest_missing")]
+    [InlineData("unreadable", "manifest_invalid")]
+    [InlineData("foreign", "manifest_invalid")]
+    public void MissingUnreadableOrForeignManifestIsRefused(string manifest, string code) {
         var store = new ProbeStore(temp.Path);
         var id = Guid.NewGuid();
         Directory.CreateDirectory(store.CloneRoot(id));
-        File.WriteAllBytes(store.ManifestPath(id), foreign ? JsonSerializer.SerializeToUtf8Bytes(Manifest(Guid.NewGuid())) : "{not json"u8.ToArray());
-        Assert.Equal("manifest_invalid", Assert.Throws<ProbeException>(() => store.Load(id)).Code);
+        if (manifest != "missing") File.WriteAllBytes(store.ManifestPath(id), manifest == "foreign" ? JsonSerializer.SerializeToUtf8Bytes(Manifest(Guid.NewGuid())) : "{not json"u8.ToArray());
+        Assert.Equal(code, Code(() => store.Load(id)));
     }
 
     [Fact]

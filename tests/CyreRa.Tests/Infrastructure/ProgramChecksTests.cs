@@ -14,8 +14,6 @@ public sealed class ProgramChecksTests : IDisposable {
     readonly string? dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     public void Dispose() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome); temp.Dispose(); }
 
-    static string Code(Action action) => Assert.Throws<ProbeException>(action).Code;
-
     string Program(string folder) {
         Directory.CreateDirectory(System.IO.Path.Combine(folder, "resources"));
         File.WriteAllText(System.IO.Path.Combine(folder, "resources", "app.asar"), "bundle");

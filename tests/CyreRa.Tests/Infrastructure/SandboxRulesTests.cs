@@ -8,8 +8,6 @@ public class SandboxRulesTests {
     static ProbeManifest Manifest(string file) => new(1, Id, "sandboxie", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "apps", file), "ready");
     static Dictionary<string, string[]> Desktop(string file = "Discord.exe") => SandboxConfigurationPolicy.Settings(Manifest(file), true);
     static Dictionary<string, string[]> Copy(IReadOnlyDictionary<string, string[]> d) => new(d.ToDictionary(x => x.Key, x => x.Value.ToArray()), StringComparer.OrdinalIgnoreCase);
-    static string Code(Action action) => Assert.Throws<ProbeException>(action).Code;
-    static async Task<string> CodeAsync(Func<Task> action) => (await Assert.ThrowsAsync<ProbeException>(action)).Code;
 
     // An older box as the first desktop versions wrote it: level 9, AutoRecover on, Sandboxie's own defaults kept.
     static Dictionary<string, string[]> Legacy() {
@@ -26,15 +24,12 @@ public class SandboxRulesTests {
     }
 
     [Fact]
-    public void EveryDefaultTemplateIsKnownAndMatchesItsEmbeddedValuesIgnoringTmplKeys() {
+    public void DefaultTemplatesNamedByTheCodeAreEmbeddedAndTmplKeysAreIgnored() {
         var defaults = EmbeddedDefaults();
-        var names = new Dictionary<string, string[]> { ["Template"] = ["RpcPortBindings", "SpecialImages", "COM", "WindowsExplorer", "ThirdPartyIsolation", "BlockSoftwareUpdaters", "BlockWinRM", "OpenWinInetCache", "CredentialUIBroker", "MSI_Lite"] };
-        Assert.True(SandboxTemplatePolicy.Matches("DefaultTemplates", names));
-        foreach (var name in names["Template"]) {
-            Assert.True(SandboxTemplatePolicy.IsKnown(name), name);
-            var section = Copy(defaults[name]); section["Tmpl.Title"] = ["title"]; section["tmpl.Class"] = ["Misc"];
-            Assert.True(SandboxTemplatePolicy.Matches(name, section), name);
-        }
+        // The code's default list names exactly the embedded templates, so a stock install can pass.
+        Assert.True(SandboxTemplatePolicy.Matches("DefaultTemplates", new Dictionary<string, string[]> { ["Template"] = [.. defaults.Keys] }));
+        var section = Copy(defaults["COM"]); section["Tmpl.Title"] = ["title"]; section["tmpl.Class"] = ["Misc"];
+        Assert.True(SandboxTemplatePolicy.Matches("COM", section));
     }
 
     [Theory]

@@ -11,8 +11,6 @@ public sealed class SqliteWorkspaceRepositoryTests : IDisposable {
 
     SqliteWorkspaceRepository Open() => new(temp.Path);
 
-    static string Code(Action action) => Assert.Throws<ProbeException>(action).Code;
-
     void WithFile(string sql) {
         using (var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = File, Pooling = false }.ToString())) {
             db.Open();
