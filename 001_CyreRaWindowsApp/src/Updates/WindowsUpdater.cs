@@ -9,6 +9,7 @@ using CyreRa.Windows.App.Desktop;
 using CyreRa.Windows.Core;
 using CyreRa.Windows.Infrastructure;
 using CyreRa.Windows.Infrastructure.Desktop;
+using CyreRa.Windows.Infrastructure.Setup;
 
 namespace CyreRa.Windows.App.Updates;
 
@@ -83,24 +84,7 @@ public sealed class WindowsUpdater(Dispatcher dispatcher, Func<bool> reserve, Ac
             Directory.CreateDirectory(root);
             var file = Path.Combine(root, "CyreRa-Setup-" + feed.Version + ".exe");
             var token = lifetime.Token;
-            using (var response = await client.GetAsync(feed.Url, HttpCompletionOption.ResponseHeadersRead, token))
-            {
-                response.EnsureSuccessStatusCode();
-                if (response.RequestMessage?.RequestUri?.Scheme != Uri.UriSchemeHttps)
-                    throw new ProbeException("update_download_insecure");
-                using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
-                timeout.CancelAfter(TimeSpan.FromMinutes(5));
-                using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
-                using var output = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                // Same 32 MiB cap as the component downloads, checked before each write.
-                var buffer = new byte[65536]; long total = 0; int bytes;
-                while ((bytes = await input.ReadAsync(buffer, timeout.Token)) != 0)
-                {
-                    total += bytes;
-                    if (total > 32L * 1024 * 1024) throw new ProbeException("update_download_too_large");
-                    await output.WriteAsync(buffer.AsMemory(0, bytes), timeout.Token);
-                }
-            }
+            await DependencyInstaller.DownloadAsync(client, feed.Url, file, "update_download_insecure", "update_download_too_large", token);
             // Held open with read-only sharing from hashing until the installer has started, so the
             // verified bytes are the ones that run.
             using (var verified = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))

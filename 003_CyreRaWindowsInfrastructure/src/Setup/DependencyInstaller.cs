@@ -21,6 +21,33 @@ public sealed class DependencyInstaller(Action<string> report, Func<bool> webVie
         return Task.FromResult(state);
     }
 
+    /// <summary>
+    /// Streams url into the new file, for the WebView2 install and the app's own update; the
+    /// downloaded file is verified by its caller before it runs.
+    /// </summary>
+    public static async Task DownloadAsync(HttpClient client, string url, string file, string insecure, string tooLarge, CancellationToken token) {
+        using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
+        response.EnsureSuccessStatusCode();
+        // HttpClient follows HTTPS redirects; any plaintext redirect is
+        // rejected before the recognized executable can affect system state.
+        if (response.RequestMessage?.RequestUri?.Scheme != Uri.UriSchemeHttps)
+            throw new ProbeException(insecure);
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+        timeout.CancelAfter(TimeSpan.FromMinutes(5));
+        using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
+        // CreateNew fails if the file already exists instead of writing into someone
+        // else's file.
+        using var output = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+        // Downloads stop past 32 MiB (33,554,432 bytes), checked before each write, within
+        // a five-minute stream budget.
+        byte[] buffer = new byte[65536]; long total = 0; int bytes;
+        while ((bytes = await input.ReadAsync(buffer, timeout.Token)) != 0) {
+            total += bytes;
+            if (total > 32L * 1024 * 1024) throw new ProbeException(tooLarge);
+            await output.WriteAsync(buffer.AsMemory(0, bytes), timeout.Token);
+        }
+    }
+
     public async Task<int> InstallAsync(SetupComponent component, CancellationToken token) {
         bool web = component == SetupComponent.WebView2;
         // A fresh random folder per install avoids collisions with leftovers from earlier runs.
@@ -35,26 +62,7 @@ public sealed class DependencyInstaller(Action<string> report, Func<bool> webVie
             } else {
                 report("WebView2：正在从微软下载 / Downloading from Microsoft…");
                 using var client = new HttpClient() { Timeout = TimeSpan.FromMinutes(5) };
-                using var response = await client.GetAsync(WebUrl, HttpCompletionOption.ResponseHeadersRead, token);
-                response.EnsureSuccessStatusCode();
-                // HttpClient follows HTTPS redirects; any plaintext redirect is
-                // rejected before the recognized executable can affect system state.
-                if (response.RequestMessage?.RequestUri?.Scheme != Uri.UriSchemeHttps)
-                    throw new ProbeException("component_download_insecure");
-                using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
-                timeout.CancelAfter(TimeSpan.FromMinutes(5));
-                using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
-                // CreateNew fails if the file already exists instead of writing into someone
-                // else's file.
-                using var output = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                // Downloads stop past 32 MiB (33,554,432 bytes), checked before each write, within
-                // a five-minute stream budget.
-                byte[] buffer = new byte[65536]; long total = 0; int bytes;
-                while ((bytes = await input.ReadAsync(buffer, timeout.Token)) != 0) {
-                    total += bytes;
-                    if (total > 32L * 1024 * 1024) throw new ProbeException("component_download_too_large");
-                    await output.WriteAsync(buffer.AsMemory(0, bytes), timeout.Token);
-                }
+                await DownloadAsync(client, WebUrl, file, "component_download_insecure", "component_download_too_large", token);
             }
             // The file stays open with read-only sharing from hashing through installation, so it
             // cannot be rewritten between check and launch.
