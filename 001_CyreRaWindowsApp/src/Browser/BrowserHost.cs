@@ -214,7 +214,8 @@ public sealed class BrowserHost : IWebsiteRuntime, IDeletionProgressSource, IDis
         var exited = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var stage = "read_receipt";
         void Mark(string value) { stage = value; DeletionProgress?.Invoke(id, value); }
-        await gate.WaitAsync(linked.Token);
+        try { await gate.WaitAsync(linked.Token); }
+        catch { deleting.Remove(id); throw; }
         try
         {
             Mark("read_receipt");
@@ -360,6 +361,9 @@ public sealed class BrowserHost : IWebsiteRuntime, IDeletionProgressSource, IDis
             if (deletionEnvironment is not null && exitedHandler is not null)
                 deletionEnvironment.BrowserProcessExited -= exitedHandler;
             if (windows.TryGetValue(id, out var window)) window.Close();
+            // Only the in-memory mark is dropped; a receipt left by a failed attempt still blocks
+            // reopening.
+            deleting.Remove(id);
             gate.Release();
         }
     }

@@ -37,8 +37,9 @@ internal sealed class CloneIconEditor : StackPanel
 
     /// <summary>
     /// An explicitly chosen image wins; an empty path falls back to the website icon. A
-    /// SelectedIndex of -1, such as an unknown initial badge or symbol, is read as index 0. With no
-    /// badge the color is pinned to the first palette color instead of the text box value.
+    /// SelectedIndex of -1, such as an unknown initial symbol, is read as index 0; an unknown initial
+    /// badge is selected as none. With no badge the color is pinned to the first palette color
+    /// instead of the text box value.
     /// </summary>
     public CloneIconDesign Design => new(string.IsNullOrEmpty(imagePath) ? automaticImagePath : imagePath,
         new[] { "none", "text", "symbol" }[Math.Max(0, kind.SelectedIndex)], kind.SelectedIndex == 1 ? text.Text : "",
@@ -63,7 +64,7 @@ internal sealed class CloneIconEditor : StackPanel
         hint.FontSize = 11;
         actions.Children.Add(hint);
         kind.ItemsSource = new[] { vm.T("不加角标", "No badge"), vm.T("文字角标", "Text badge"), vm.T("图标角标", "Symbol badge") };
-        kind.SelectedIndex = Array.IndexOf(new[] { "none", "text", "symbol" }, initial.Badge); actions.Children.Add(kind);
+        kind.SelectedIndex = Math.Max(0, Array.IndexOf(new[] { "none", "text", "symbol" }, initial.Badge)); actions.Children.Add(kind);
         textField.Children.Add(text); text.Text = initial.Text;
         textPlaceholder.Text = vm.T("1–5 个字符", "1–5 characters");
         textPlaceholder.SetResourceReference(TextBlock.ForegroundProperty, "Muted");

@@ -224,9 +224,10 @@ internal static class DesktopBootstrap
                 // Anything other than "activate" or a non-empty GUID in "D" form is ignored, so a
                 // malformed request never restores the window.
                 if (command != "activate" && id is null) continue;
-                // Activation touches WPF objects, so it runs on the dispatcher thread; Unwrap
-                // waits for the whole async launch before the next client is accepted.
-                await app.Dispatcher.InvokeAsync(() => activate(id)).Task.Unwrap().ConfigureAwait(false);
+                // Activation touches WPF objects, so it runs on the dispatcher thread; the launch is
+                // not awaited, so one still running or waiting on the activation prompt never keeps
+                // the next client from connecting.
+                _ = app.Dispatcher.InvokeAsync(() => activate(id));
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
             catch (Exception exception) when (exception is IOException or OperationCanceledException) { }
