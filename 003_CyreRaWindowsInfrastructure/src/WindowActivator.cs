@@ -52,7 +52,10 @@ public static class WindowActivator {
         // The ready snapshot remains an earlier cancellable observation for a
         // still-live process. The handle is authenticated and focused below
         // without waiting on another child-process query.
-        using var process = Process.GetProcessById(selectedPid);
+        // A process that exited while the member list was awaited means the window changed.
+        Process process;
+        try { process = Process.GetProcessById(selectedPid); } catch (ArgumentException) { throw new ProbeException("clone_window_changed"); }
+        using var owned = process;
         GetWindowThreadProcessId(target, out uint targetProcessId);
         // Rechecks after the await: the process must still be in the current member list, still
         // own the window, and have the same start time.

@@ -89,7 +89,7 @@ public sealed class WebsiteIconFetcher(HttpClient client)
             var sizes = Regex.Match(attributes.GetValueOrDefault("sizes", ""), "\\d{1,4}", RegexOptions.None, RegexTimeout);
             // Only the first number of sizes counts, so "48x48" gives 48; without sizes,
             // apple-touch icons rank as 180 and others as 32.
-            var size = sizes.Success ? int.Parse(sizes.Value) : rel.Contains("apple-touch-icon") ? 180 : 32;
+            var size = sizes.Success ? int.Parse(sizes.Value) : rel.Any(r => r is "apple-touch-icon" or "apple-touch-icon-precomposed") ? 180 : 32;
             entries.Add((uri, size));
         }
         // The largest declared icons come first, at most 4 of them.
