@@ -71,8 +71,7 @@ internal static class Program
             {
                 var licence = CyreRa.Windows.Infrastructure.Licensing.WindowsLicensing.Create();
                 licence.RequirePro();
-                var app = new System.Windows.Application();
-                return app.Run(new WebProfileProbe(store.Root));
+                return new System.Windows.Application().Run(new WebProfileProbe(store.Root));
             }
 
             using var cancellation = new CancellationTokenSource();
@@ -142,11 +141,11 @@ internal static class Program
         }
         if (options.Action == "list")
         {
-            var name = Path.Combine(store.Root, "Native");
-            ProbeStore.RequirePlainAncestors(name);
-            if (Directory.Exists(name))
+            var nativeRoot = Path.Combine(store.Root, "Native");
+            ProbeStore.RequirePlainAncestors(nativeRoot);
+            if (Directory.Exists(nativeRoot))
             {
-                foreach (var path in Directory.EnumerateDirectories(name))
+                foreach (var path in Directory.EnumerateDirectories(nativeRoot))
                 {
                     if (!Guid.TryParseExact(Path.GetFileName(path), "N", out var id)) continue;
                     var manifest = store.Load(id);
@@ -163,7 +162,7 @@ internal static class Program
             // acknowledgement and is not checked further.
             if (engine == "sandboxie" && !options.Has("license-reviewed"))
                 throw new ProbeException("license_review_required");
-            var sandboxie = engine == "sandboxie"
+            var engineVersion = engine == "sandboxie"
                 ? VersionOf(Path.Combine(options.Required("sandboxie"), "Start.exe")) ?? throw new ProbeException("sandboxie_missing")
                 : "";
             // The manifest is saved as "preparing" before PrepareAsync runs and becomes "ready"
@@ -174,7 +173,7 @@ internal static class Program
                 SourceFingerprint = SourceApplication.Fingerprint(source, engine, token),
                 SourceSha256 = SourceApplication.Hash(source),
                 SourceVersion = VersionOf(source) ?? "",
-                EngineVersion = sandboxie,
+                EngineVersion = engineVersion,
                 EngineFingerprint = engine == "sandboxie"
                     ? SandboxieInstallation.Fingerprint(options.Required("sandboxie"))
                     : ""
@@ -236,8 +235,8 @@ internal static class Program
                 // For chrome, the clone must be reported as stopped or not_started before
                 // deletion. Marking it "deleting" first means an interrupted deletion leaves a
                 // state that blocks every action except delete.
-                var visibility = await runtime.QueryAsync(item, token);
-                if (visibility.State is not ("stopped" or "not_started"))
+                var status = await runtime.QueryAsync(item, token);
+                if (status.State is not ("stopped" or "not_started"))
                     throw new ProbeException("close_clone_before_delete");
                 store.Save(item with { State = "deleting" });
                 await runtime.DeleteAsync(item, token);

@@ -300,14 +300,12 @@ public sealed class BrowserHost : IWebsiteRuntime, IDeletionProgressSource, IDis
                 RequirePlainAncestors(temporaryReceipt);
                 using (var stream = new FileStream(temporaryReceipt, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    var encoded = System.Text.Encoding.UTF8.GetBytes(profilePath);
-                    stream.Write(encoded);
+                    stream.Write(System.Text.Encoding.UTF8.GetBytes(profilePath));
                     stream.Flush(flushToDisk: true);
                 }
                 File.Move(temporaryReceipt, receipt, overwrite: true);
                 var completed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-                EventHandler<object> handler = (_, _) => completed.TrySetResult();
-                profile.Deleted += handler;
+                profile.Deleted += (_, _) => completed.TrySetResult();
                 Mark("request_delete");
                 profile.Delete();
                 Mark("wait_marked");

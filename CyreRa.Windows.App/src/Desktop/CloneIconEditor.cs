@@ -182,7 +182,7 @@ internal sealed class CloneIconEditor : StackPanel
     {
         // An address that cannot be normalized cancels the current load and clears the automatic
         // icon, so no icon from an earlier address remains.
-        if (!WebsiteAddress.TryNormalize(source(), out var validURL))
+        if (!WebsiteAddress.TryNormalize(source(), out var normalized))
         {
             iconRequest?.Cancel();
             websiteRequest = ""; automaticImagePath = ""; Update();
@@ -190,13 +190,13 @@ internal sealed class CloneIconEditor : StackPanel
         }
         // A repeat call for the same normalized address returns the load already in flight instead
         // of starting another, so showing the editor again does not refetch.
-        if (websiteRequest == validURL) return pendingIcon;
+        if (websiteRequest == normalized) return pendingIcon;
         // The automatic icon is cleared before the new load starts, so the preview falls back
         // rather than showing the previous site's icon.
-        websiteRequest = validURL; automaticImagePath = "";
+        websiteRequest = normalized; automaticImagePath = "";
         iconRequest?.Cancel(); Update();
         var request = new CancellationTokenSource(); iconRequest = request;
-        return pendingIcon = LoadWebsiteIconAsync(validURL, request);
+        return pendingIcon = LoadWebsiteIconAsync(normalized, request);
     }
     private async Task LoadWebsiteIconAsync(string url, CancellationTokenSource request)
     {

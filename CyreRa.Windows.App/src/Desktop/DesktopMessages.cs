@@ -200,19 +200,19 @@ internal static class DesktopMessages
             || code.StartsWith("delete_access_denied.", StringComparison.Ordinal)
             || code.StartsWith("delete_files_in_use.", StringComparison.Ordinal))
         {
-            var suffix = code.Split('.');
+            var parts = code.Split('.');
             // This recursion ends because the bare prefix has no trailing dot, so it can only
             // match the final switch.
-            var title = Error(suffix[0], zh);
+            var title = Error(parts[0], zh);
             // Codes without a valid eight-digit HRESULT still get the category title from the
-            // exact-match table, just without step or reason details. suffix[0] is the bare
+            // exact-match table, just without step or reason details. parts[0] is the bare
             // prefix, for example "delete_io_error", which the final switch maps.
-            if (suffix.Length != 3 || suffix[2].Length != 8 || !uint.TryParse(
-                suffix[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var hr))
+            if (parts.Length != 3 || parts[2].Length != 8 || !uint.TryParse(
+                parts[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var hr))
             {
                 return title;
             }
-            var operation = suffix[1] switch
+            var operation = parts[1] switch
             {
                 "inspect" => zh ? "检查文件属性" : "checking file attributes",
                 "enumerate" => zh ? "扫描目录" : "listing a directory",
@@ -229,7 +229,7 @@ internal static class DesktopMessages
             // A directory removal reported as an I/O error with this specific HRESULT is
             // re-labelled as access denied. Both the title and win32 are replaced, so the message
             // reads as an access-denied failure rather than a read/write error.
-            if (suffix[0] == "delete_io_error" && suffix[1] == "remove_directory" && hr == 0x80131620)
+            if (parts[0] == "delete_io_error" && parts[1] == "remove_directory" && hr == 0x80131620)
             {
                 win32 = 5;
                 title = Error("delete_access_denied", zh);

@@ -27,8 +27,7 @@ internal static class WebsiteIconCache
         // disk falls through to a fresh download.
         if (cache.TryGetValue(normalized, out var cached) && File.Exists(cached))
             return cached;
-        var fetcher = new WebsiteIconFetcher(client);
-        var icon = await fetcher.FetchAsync(new Uri(normalized), data =>
+        var icon = await new WebsiteIconFetcher(client).FetchAsync(new Uri(normalized), data =>
         {
             // The validator rejects any payload that the desktop image reader cannot decode, so
             // only readable images are returned.

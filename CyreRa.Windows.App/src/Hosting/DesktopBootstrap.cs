@@ -72,7 +72,7 @@ internal static class DesktopBootstrap
         // Counts shortcut launches in progress; the updater may reserve an update only when this
         // is zero.
         int activeLaunches = 0;
-        bool englishTray() => repository.Read().Settings.Language.StartsWith("en", StringComparison.OrdinalIgnoreCase);
+        bool english() => repository.Read().Settings.Language.StartsWith("en", StringComparison.OrdinalIgnoreCase);
         NotifyIcon? tray = null;
         try
         {
@@ -84,8 +84,8 @@ internal static class DesktopBootstrap
             };
             using var menu = new ContextMenuStrip();
             menu.Items.Add("CyreRa").Click += (_, _) => window.Restore();
-            var quit = menu.Items.Add(englishTray() ? "Quit CyreRa" : "退出 CyreRa");
-            menu.Opening += (_, _) => quit.Text = englishTray() ? "Quit CyreRa" : "退出 CyreRa";
+            var quit = menu.Items.Add(english() ? "Quit CyreRa" : "退出 CyreRa");
+            menu.Opening += (_, _) => quit.Text = english() ? "Quit CyreRa" : "退出 CyreRa";
             tray.ContextMenuStrip = menu;
             tray.DoubleClick += (_, _) => window.Restore();
             using var updater = new WindowsUpdater(application.Dispatcher,
@@ -162,21 +162,21 @@ internal static class DesktopBootstrap
                     }
                 }
                 catch (OperationCanceledException) { }
-                catch (Exception exception) { ShowError(window, exception, englishTray()); }
+                catch (Exception exception) { ShowError(window, exception, english()); }
                 finally { --activeLaunches; }
             }
             window.Loaded += async (_, _) =>
             {
                 try { await window.RecoverAsync(); }
                 catch (OperationCanceledException) { }
-                catch (Exception exception) { ShowError(window, exception, englishTray()); }
+                catch (Exception exception) { ShowError(window, exception, english()); }
                 finally { ready.TrySetResult(); }
                 // The launch argument is handled first, and the updater starts only afterwards,
                 // unless an exit began during recovery.
                 if (!lifetime.IsCancellationRequested)
                 {
                     await activateAsync(launch);
-                    updater.Start(englishTray());
+                    updater.Start(english());
                 }
             };
             _ = Serve(instanceId, application, activateAsync, lifetime.Token);
