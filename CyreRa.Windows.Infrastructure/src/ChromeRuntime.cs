@@ -13,7 +13,7 @@ public sealed class ChromeRuntime(ProbeStore store) : ICloneRuntime
 {
     private bool IsDesktop => store.Root.Equals(Path.GetFullPath(ProbeStore.DesktopRoot), StringComparison.OrdinalIgnoreCase);
 
-    private Command Start(ProbeManifest manifest) => new(manifest.Source, ["--user-data-dir=" + store.DataRoot(manifest.Id)]);
+    private Command LaunchCommand(ProbeManifest manifest) => new(manifest.Source, ["--user-data-dir=" + store.DataRoot(manifest.Id)]);
 
     public Task PrepareAsync(ProbeManifest manifest, CancellationToken cancellationToken)
     {
@@ -40,7 +40,7 @@ public sealed class ChromeRuntime(ProbeStore store) : ICloneRuntime
                     (await QueryAsync(manifest, token)).ProcessIds, async check => (await QueryAsync(manifest, check)).ProcessIds, token), token =>
                 {
                     SourceApplication.RequireUnchanged(manifest, token);
-                    using var handoff = Process.Start(ProcessRunner.StartInfo(Start(manifest)));
+                    using var handoff = Process.Start(ProcessRunner.StartInfo(LaunchCommand(manifest)));
                     return Task.CompletedTask;
                 }, cancellationToken);
             }
@@ -52,7 +52,7 @@ public sealed class ChromeRuntime(ProbeStore store) : ICloneRuntime
             return;
         }
         ProbeStore.RequirePlainAncestors(store.DataRoot(manifest.Id));
-        using var started = Process.Start(ProcessRunner.StartInfo(Start(manifest))) ?? throw new ProbeException("command_start_failed");
+        using var started = Process.Start(ProcessRunner.StartInfo(LaunchCommand(manifest))) ?? throw new ProbeException("command_start_failed");
         // Up to 15 polls 500 ms apart wait for the started process to show up with this profile.
         for (var attempt = 0; attempt < 15; attempt++)
         {

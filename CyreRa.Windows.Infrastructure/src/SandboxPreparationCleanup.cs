@@ -22,12 +22,12 @@ public static class SandboxPreparationPolicy
         // Rebuilt with a case-insensitive comparer so key lookups and the owner check ignore case
         // whatever comparer the caller's dictionary used.
         actual = new Dictionary<string, string[]>(actual, StringComparer.OrdinalIgnoreCase);
-        var ownedOnly = actual.TryGetValue("DuoOwnerId", out var ownerValues) &&
+        var owned = actual.TryGetValue("DuoOwnerId", out var ownerValues) &&
             ownerValues.SequenceEqual([id.ToString("N")], StringComparer.OrdinalIgnoreCase);
         // A section holding only Enabled=n and ConfigLevel=10 has no owner id yet; it is accepted
         // only when a durable intent shows this clone made that first write.
         var initialWrite = durableIntent && IsInitialWrite(actual);
-        if (!ownedOnly && !initialWrite) { throw new ProbeException("sandbox_already_exists"); }
+        if (!owned && !initialWrite) { throw new ProbeException("sandbox_already_exists"); }
         foreach (var (key, values) in actual)
         {
             // Any key outside the expected set means the section was edited by something else.

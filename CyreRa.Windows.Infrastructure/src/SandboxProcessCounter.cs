@@ -74,15 +74,15 @@ public static class SandboxProcessCounter
         var module = Load(installation);
         try
         {
-            var count = Marshal.GetDelegateForFunctionPointer<EnumProcesses>(
+            var enumProcesses = Marshal.GetDelegateForFunctionPointer<EnumProcesses>(
                 NativeLibrary.GetExport(module, "SbieApi_EnumProcessEx"));
             // allSessions=1 asks for processes in every session; a null PID buffer requests only
             // the count.
-            if (count(CloneIdentity.BoxName(id), 1, uint.MaxValue, 0, out var value) != 0)
+            if (enumProcesses(CloneIdentity.BoxName(id), 1, uint.MaxValue, 0, out var count) != 0)
             {
                 throw new ProbeException("sandbox_process_query_failed");
             }
-            return value;
+            return count;
         }
         finally { NativeLibrary.Free(module); }
     }

@@ -54,14 +54,14 @@ public sealed class SandboxieRuntime: ICloneRuntime, ISandboxDeletionEngine, ISa
             var templates = reader.ReadSection("DefaultTemplates", false, token);
             if (!SandboxTemplatePolicy.Matches("DefaultTemplates", templates))
                 throw new ProbeException("sandbox_template_changed.DefaultTemplates");
-            var experimentalSections = new Dictionary<string, Dictionary<string, string[]>>(StringComparer.OrdinalIgnoreCase);
+            var acceptedTemplates = new Dictionary<string, Dictionary<string, string[]>>(StringComparer.OrdinalIgnoreCase);
             var names = templates["Template"];
-            if (global.TryGetValue("Template", out var extension))
+            if (global.TryGetValue("Template", out var globalTemplates))
             {
                 // An empty or oversized global template list is treated as a change that needs
                 // review instead of being merged.
-                if (extension.Length > 64 || extension.Length == 0) throw new ProbeException("global_rules_need_review.Template");
-                names = names.Concat(extension).ToArray();
+                if (globalTemplates.Length > 64 || globalTemplates.Length == 0) throw new ProbeException("global_rules_need_review.Template");
+                names = names.Concat(globalTemplates).ToArray();
             }
             // Every default and globally added template must be known and byte-for-byte as
             // expected; names are compared case-insensitively and duplicates are checked once.
@@ -72,11 +72,11 @@ public sealed class SandboxieRuntime: ICloneRuntime, ISandboxDeletionEngine, ISa
                 var section = reader.ReadSection("Template_" + name, false, token);
                 if (!SandboxTemplatePolicy.Matches(name, section))
                     throw new ProbeException("sandbox_template_changed." + name);
-                experimentalSections.Add(name, section);
+                acceptedTemplates.Add(name, section);
             }
             // Global settings are checked against the accepted templates together, since a global
             // rule may only conflict with what the templates already set.
-            var conflicts = SandboxGlobalPolicy.FindConflicts(global, experimentalSections);
+            var conflicts = SandboxGlobalPolicy.FindConflicts(global, acceptedTemplates);
             if (conflicts.Count != 0) throw new ProbeException(SandboxGlobalPolicy.FailureCode(conflicts));
         }, token);
     }
@@ -162,7 +162,7 @@ public sealed class SandboxieRuntime: ICloneRuntime, ISandboxDeletionEngine, ISa
                 && existing["DuoOwnerId"].SequenceEqual([manifest.Id.ToString("N")], StringComparer.OrdinalIgnoreCase);
             // ConfigLevel is protected product metadata and cannot be declared in Disabled_ConfigLevel10;
             // the engine assigns it when preparation starts. Adoption therefore requires every other key
-            // to remain within the exact set written by this implementation for an enabled Phase-1 clone.
+            // to remain within the exact set written by this implementation for an enabled clone.
             var initialWrite = manifest.State == "preparing" && File.Exists(intent)
                 && (File.GetAttributes(intent) & FileAttributes.ReparsePoint) == 0
                 && File.ReadAllText(intent) == manifest.Id.ToString("D")
@@ -255,10 +255,10 @@ public sealed class SandboxieRuntime: ICloneRuntime, ISandboxDeletionEngine, ISa
                 SandboxProcessCounter.RequireRoot(installation, manifest.Id, store.DataRoot(manifest.Id));
                 // Applications with an AppData layout run from the prepared program cache rather
                 // than the original source path.
-                var running = AppDataApplicationLayout.Current(manifest.Source) is null
+                var launchPath = AppDataApplicationLayout.Current(manifest.Source) is null
                     ? manifest.Source
                     : AppDataProgramCache.For(store).RequireReady(manifest, token);
-                await Start(token, "/box:" + CloneIdentity.BoxName(manifest.Id), running);
+                await Start(token, "/box:" + CloneIdentity.BoxName(manifest.Id), launchPath);
             }, cancellationToken);
             return;
         }
@@ -293,8 +293,7 @@ public sealed class SandboxieRuntime: ICloneRuntime, ISandboxDeletionEngine, ISa
     {
         RequireEngineUnchanged(manifest);
         await VerifyConfiguration(manifest, cancellationToken, statusOnly: true);
-        var output = await Start(cancellationToken, "/box:" + CloneIdentity.BoxName(manifest.Id), "/listpids");
-        var pids = SandboxOutput.ParsePids(output);
+        var pids = SandboxOutput.ParsePids(await Start(cancellationToken, "/box:" + CloneIdentity.BoxName(manifest.Id), "/listpids"));
         return new RuntimeStatus(pids.Count == 0 ? "stopped" : "processes_observed", pids);
     }
 
@@ -431,9 +430,9 @@ public sealed class SandboxieRuntime: ICloneRuntime, ISandboxDeletionEngine, ISa
             return new PreparationBox(false, false);
         var sections = await ReadExplicit(box, token);
         var intent = Path.Combine(store.CloneRoot(manifest.Id), "sandbox-creation-intent.txt");
-        var fingerprint = File.Exists(intent) && (File.GetAttributes(intent) & FileAttributes.ReparsePoint) == 0
+        var durableIntent = File.Exists(intent) && (File.GetAttributes(intent) & FileAttributes.ReparsePoint) == 0
             && File.ReadAllText(intent) == manifest.Id.ToString("D");
-        SandboxPreparationPolicy.Validate(manifest.Id, Settings(manifest), sections, fingerprint);
+        SandboxPreparationPolicy.Validate(manifest.Id, Settings(manifest), sections, durableIntent);
         // The box counts as enabled only when Enabled is exactly one value equal to "y", ignoring
         // case.
         return new PreparationBox(true, sections.TryGetValue("Enabled", out var enabled) && enabled.SequenceEqual(["y"], StringComparer.OrdinalIgnoreCase));
@@ -453,9 +452,9 @@ public sealed class SandboxieRuntime: ICloneRuntime, ISandboxDeletionEngine, ISa
         RequireEngineUnchanged(manifest);
         // A clone being deleted may already be disabled; only an enabled box has its data root
         // checked.
-        var validated = await VerifyConfiguration(manifest, token, manifest.State == "deleting", false);
-        if (validated) SandboxProcessCounter.RequireRoot(installation, manifest.Id, store.DataRoot(manifest.Id));
-        return validated;
+        var enabled = await VerifyConfiguration(manifest, token, manifest.State == "deleting", false);
+        if (enabled) SandboxProcessCounter.RequireRoot(installation, manifest.Id, store.DataRoot(manifest.Id));
+        return enabled;
     }
 
     Task<uint> ISandboxDeletionEngine.CountProcessesAsync(Guid id, CancellationToken token)

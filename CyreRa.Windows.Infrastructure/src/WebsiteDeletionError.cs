@@ -22,6 +22,6 @@ public static class WebsiteDeletionError {
             error is IOException ? "io" : error is System.Runtime.InteropServices.COMException ? "runtime" : "failed";
         // Example: an IOException with HResult 0x80070020 at "wait_exit" gives
         // "website_delete_io.wait_exit.80070020".
-        return new ProbeException($"website_delete_{category}.{safeStage}.{(uint)error.HResult:X8}");
+        return new ProbeException($"website_delete_{category}.{safeStage}.{error.HResult:X8}");
     }
 }

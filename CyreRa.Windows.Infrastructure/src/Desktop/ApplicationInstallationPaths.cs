@@ -45,8 +45,8 @@ public static class ApplicationInstallationPaths
                     RecurseSubdirectories = false,
                 };
                 foreach (var child in Directory.EnumerateDirectories(versionRoot, "*", options).Take(128)
-                    .Where(p => Regex.IsMatch(VersionFolder(p, app), @"^\d+(?:\.\d+){1,4}(?:[-_]\d+)?$"))
-                    .OrderByDescending(p => Version.TryParse(VersionFolder(p, app).Split('-', '_')[0], out var v) ? v : new Version())
+                    .Where(p => Regex.IsMatch(VersionName(p, app), @"^\d+(?:\.\d+){1,4}(?:[-_]\d+)?$"))
+                    .OrderByDescending(p => Version.TryParse(VersionName(p, app).Split('-', '_')[0], out var v) ? v : new Version())
                     .ThenByDescending(p => Path.GetFileName(p), StringComparer.OrdinalIgnoreCase))
                     Add(child);
             }
@@ -55,7 +55,7 @@ public static class ApplicationInstallationPaths
             or ArgumentException or SecurityException) { }
         return result.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
     }
-    private static string VersionFolder(string path, CommonApplication app)
+    private static string VersionName(string path, CommonApplication app)
     {
         var name = Path.GetFileName(path);
         return app.Additional && name.StartsWith("app-", StringComparison.OrdinalIgnoreCase)

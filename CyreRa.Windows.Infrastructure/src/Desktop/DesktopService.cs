@@ -139,7 +139,7 @@ public sealed class DesktopService : IDesktopService, IDeletionProgressSource, I
         }, async (candidate, token) =>
         {
             // The revalidation contract requires both native kinds to be closed before any
-            // copy, inspection, or promotion. KINDS REQUIRED: Sandboxie Desktop and Chrome.
+            // copy, inspection, or promotion.
             if (clone.Kind == CloneKind.Sandboxie)
                 await ((SandboxieRuntime)Runtime(clone)).RequireStoppedForRevalidationAsync(candidate, token);
             else
@@ -471,7 +471,7 @@ public sealed class DesktopService : IDesktopService, IDeletionProgressSource, I
     /// </summary>
     public static string ErrorCode(Exception exception) => exception switch
     {
-        ProbeException application => application.Code,
+        ProbeException probe => probe.Code,
         OperationCanceledException => "cancelled",
         UnauthorizedAccessException => "access_denied",
         IOException => "io_error",

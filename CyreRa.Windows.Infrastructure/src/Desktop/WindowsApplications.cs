@@ -84,9 +84,9 @@ internal static class WindowsApplications
                     {
                         using var entry = uninstall.OpenSubKey(name);
                         if (entry?.GetValue("DisplayName") is not string display || ApplicationInstallationPaths.FromDisplayName(display.Trim()) is not { } app) continue;
-                        if (entry.GetValue("InstallLocation") is string location) FromIdentity(app, location, ref found);
+                        if (entry.GetValue("InstallLocation") is string location) AddFromLocation(app, location, ref found);
                         if (entry.GetValue("DisplayIcon") is string icon && ApplicationInstallationPaths.IconExecutable(icon) is { Length: > 0 } executable)
-                            FromIdentity(app, executable, ref found);
+                            AddFromLocation(app, executable, ref found);
                     }
                     catch (Exception exception) when (exception is SecurityException or UnauthorizedAccessException or IOException) { }
                 }
@@ -103,9 +103,9 @@ internal static class WindowsApplications
             found.Paths.TryAdd(path, new(name, path));
     }
 
-    private static void FromIdentity(CommonApplication app, string location, ref Found found)
+    private static void AddFromLocation(CommonApplication app, string location, ref Found found)
     {
-        foreach (var location2 in ApplicationInstallationPaths.Find(app, location)) Add(app.EnglishName, location2, ref found);
+        foreach (var executable in ApplicationInstallationPaths.Find(app, location)) Add(app.EnglishName, executable, ref found);
     }
 
     [StructLayout(LayoutKind.Auto)]
