@@ -37,11 +37,10 @@ public sealed class ProbeArguments {
             "webview" => Array.Empty<string>(),
             _ => throw new ProbeException("unknown_action")
         };
-        var known = allowed;
         for (var cursor = 1; cursor < args.Length; cursor++) {
             var key = args[cursor];
             if (!key.StartsWith("--", StringComparison.Ordinal) ||
-                !known.Contains(key[2..]))
+                !allowed.Contains(key[2..]))
                 throw new ProbeException("unknown_option");
             key = key[2..];
             var value = "true";

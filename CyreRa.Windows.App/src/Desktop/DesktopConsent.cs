@@ -1,10 +1,5 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Windows;
-using Microsoft.Web.WebView2.Core;
 using CyreRa.Windows.Infrastructure;
 using CyreRa.Windows.Infrastructure.Desktop;
-using Forms = System.Windows.Forms;
 
 namespace CyreRa.Windows.App.Desktop;
 

@@ -13,7 +13,6 @@ using CyreRa.Windows.Infrastructure.Desktop;
 using CyreRa.Windows.Infrastructure.Licensing;
 using CyreRa.Windows.Infrastructure.Setup;
 using Application = System.Windows.Application;
-using MessageBox = System.Windows.MessageBox;
 
 namespace CyreRa.Windows.App.Hosting;
 

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using CyreRa.Windows.Core;
 
 namespace CyreRa.Windows.Infrastructure.Desktop;

@@ -23,11 +23,11 @@ public sealed class ProbeStoreTests : IDisposable {
     [InlineData("missing", "manifest_missing")]
     [InlineData("unreadable", "manifest_invalid")]
     [InlineData("foreign", "manifest_invalid")]
-    public void MissingUnreadableOrForeignManifestIsRefused(string manifest, string code) {
+    public void MissingUnreadableOrForeignManifestIsRefused(string fault, string code) {
         var store = new ProbeStore(temp.Path);
         var id = Guid.NewGuid();
         Directory.CreateDirectory(store.CloneRoot(id));
-        if (manifest != "missing") File.WriteAllBytes(store.ManifestPath(id), manifest == "foreign" ? JsonSerializer.SerializeToUtf8Bytes(Manifest(Guid.NewGuid())) : "{not json"u8.ToArray());
+        if (fault != "missing") File.WriteAllBytes(store.ManifestPath(id), fault == "foreign" ? JsonSerializer.SerializeToUtf8Bytes(Manifest(Guid.NewGuid())) : "{not json"u8.ToArray());
         Assert.Equal(code, Code(() => store.Load(id)));
     }
 

@@ -6,13 +6,13 @@ namespace CyreRa.Tests.Infrastructure;
 
 public sealed class SqliteWorkspaceRepositoryTests : IDisposable {
     readonly TempFolder temp = new();
-    string File => temp.Combine("cyrera.db");
+    string DatabasePath => temp.Combine("cyrera.db");
     public void Dispose() => temp.Dispose();
 
     SqliteWorkspaceRepository Open() => new(temp.Path);
 
-    void WithFile(string sql) {
-        using (var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = File, Pooling = false }.ToString())) {
+    void Execute(string sql) {
+        using (var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = DatabasePath, Pooling = false }.ToString())) {
             db.Open();
             using var command = db.CreateCommand(); command.CommandText = sql; command.ExecuteNonQuery();
         }
@@ -32,7 +32,7 @@ public sealed class SqliteWorkspaceRepositoryTests : IDisposable {
     public void VersionOneFileIsMigratedKeepingRowOrderAndFirstWorkspaceAsDefault() {
         var schema = (string)typeof(SqliteWorkspaceRepository).GetField("Schema", BindingFlags.NonPublic | BindingFlags.Static)!.GetRawConstantValue()!;
         Guid first = Guid.NewGuid(), second = Guid.NewGuid(), b = Guid.NewGuid(), a = Guid.NewGuid();
-        WithFile(schema + $"""
+        Execute(schema + $"""
             INSERT INTO workspaces VALUES('{first:D}','First'),('{second:D}','Second');
             INSERT INTO entries VALUES('{b:D}','{first:D}',0,'B','{temp.Combine("b.exe")}',NULL,''),('{a:D}','{first:D}',1,'A','https://example.com/',NULL,'');
             PRAGMA user_version=1;
@@ -50,10 +50,10 @@ public sealed class SqliteWorkspaceRepositoryTests : IDisposable {
     [InlineData("PRAGMA user_version=3;", "database_newer_version")]
     [InlineData("CREATE TABLE mine(x);", "database_unknown_schema")]
     public void UnusableFileIsRefusedAndLeftUnchanged(string sql, string code) {
-        if (sql.Length == 0) System.IO.File.WriteAllBytes(File, []); else WithFile(sql);
-        var before = System.IO.File.ReadAllBytes(File);
+        if (sql.Length == 0) File.WriteAllBytes(DatabasePath, []); else Execute(sql);
+        var before = File.ReadAllBytes(DatabasePath);
         Assert.Equal(code, Code(() => Open()));
-        Assert.Equal(before, System.IO.File.ReadAllBytes(File));
+        Assert.Equal(before, File.ReadAllBytes(DatabasePath));
     }
 
     [Fact]
