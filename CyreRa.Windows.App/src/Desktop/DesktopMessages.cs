@@ -183,9 +183,9 @@ internal static class DesktopMessages
                 // or "access denied".
                 var reason = parts[0] == "website_delete_timeout"
                     ? (zh ? "等待超时" : "the wait timed out")
-                    : websiteHresult is >= 2147942432 and <= 2147942433
+                    : websiteHresult is >= 0x80070020 and <= 0x80070021
                         ? (zh ? "文件仍被占用" : "files are still in use")
-                        : websiteHresult == 2147942405 || parts[0] == "website_delete_access_denied"
+                        : websiteHresult == 0x80070005 || parts[0] == "website_delete_access_denied"
                             ? (zh ? "系统拒绝访问" : "access was denied")
                             : (zh ? "未能完成此步骤" : "this step could not complete");
                 return zh
